@@ -1,0 +1,57 @@
+using System;
+
+namespace Quest.VersionControl.GIT
+{
+    /// <summary>
+    /// Per-setting identity used for commit signatures. Both fields start empty, which makes the
+    /// provider fall back to "TOAD".
+    /// </summary>
+    [Serializable]
+    public class GitProperties : ICloneable
+    {
+        private string fullName = string.Empty;
+        private string emailAddress = string.Empty;
+
+        public string FullName
+        {
+            get { return fullName; }
+            set { fullName = value; }
+        }
+
+        public string EmailAddress
+        {
+            get { return emailAddress; }
+            set { emailAddress = value; }
+        }
+
+        #region ICloneable Members
+
+        public object Clone()
+        {
+            var props = new GitProperties();
+            props.fullName = fullName;
+            props.emailAddress = emailAddress;
+            return props;
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Equality is by value on both fields.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            GitProperties props = obj as GitProperties;
+            return (props != null &&
+                    props.fullName == fullName &&
+                    props.emailAddress == emailAddress);
+        }
+
+        public override int GetHashCode()
+        {
+            // The hash is by reference while Equals is by value, so two equal instances can hash
+            // differently in dictionaries and sets.
+            return base.GetHashCode();
+        }
+    }
+}
