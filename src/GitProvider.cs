@@ -26,7 +26,6 @@ namespace Quest.VersionControl.GIT
         private string emailAddress = "";
 
         private LibGit2Sharp.Handlers.CredentialsHandler credentials;
-        private LibGit2Sharp.Signature userSignature;
 
 
         #region IVersionControlProvider Members
@@ -51,15 +50,9 @@ namespace Quest.VersionControl.GIT
         {
             get
             {
-                if (userSignature == null)
-                {
-                    // Cached on first use, so the timestamp is fixed at that moment and reused for
-                    // later pulls and commits. An empty name or email falls back to "TOAD".
-                    userSignature = new LibGit2Sharp.Signature(string.IsNullOrEmpty(fullName) ? "TOAD" : fullName, string.IsNullOrEmpty(emailAddress) ? "TOAD" : emailAddress, DateTime.Now);
-                }
-
-
-                return userSignature;
+                // Built at each use, so it carries the identity of the last Login and the time of
+                // this pull or commit. An empty name or email falls back to "TOAD".
+                return new LibGit2Sharp.Signature(string.IsNullOrEmpty(fullName) ? "TOAD" : fullName, string.IsNullOrEmpty(emailAddress) ? "TOAD" : emailAddress, DateTime.Now);
             }
         }
 
@@ -408,7 +401,7 @@ namespace Quest.VersionControl.GIT
 
                 try
                 {
-                    // Pulls with the cached signature and the stored credentials. Only
+                    // Pulls with the user's signature and the stored credentials. Only
                     // CheckoutConflictException is caught and shown; other failures propagate to
                     // the caller.
                     CheckMergeResult(LibGit2Sharp.Commands.Pull(repo, UserSignature, pullOptions));
@@ -475,7 +468,7 @@ namespace Quest.VersionControl.GIT
                     Commands.Stage(repo, deletedFiles);
                 }
 
-                // Author and committer are the same cached signature. With nothing staged,
+                // Author and committer are the user's signature. With nothing staged,
                 // LibGit2Sharp throws EmptyCommitException.
                 var commit = repo.Commit(options.Comment, UserSignature, UserSignature);
 
