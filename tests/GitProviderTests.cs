@@ -46,11 +46,11 @@ public class GitProviderTests : IDisposable
         return provider;
     }
 
-    private static List<IRevisionInfo> Save(IVersionControlProvider provider, string file, string text, string comment)
+    private static void Save(IVersionControlProvider provider, string file, string text, string comment)
     {
         File.WriteAllText(file, text);
-        return provider.SubmitChanges(Path.GetDirectoryName(file), None, new List<string> { file }, None,
-                                      new ActionOptions { Comment = comment });
+        provider.SubmitChanges(Path.GetDirectoryName(file), None, new List<string> { file }, None,
+                               new ActionOptions { Comment = comment });
     }
 
     /// <summary>Acts on the next modal form as soon as the calling thread shows it.</summary>
@@ -164,7 +164,7 @@ public class GitProviderTests : IDisposable
     }
 
     [Fact]
-    public void PushThenPullInAnotherClone()
+    public void PushAndPullBetweenClonesAndTheirFailuresShown()
     {
         string seed = NewRepo(), bare = NewFolder(), one = NewFolder(), two = NewFolder();
         Save(Open(Setting(seed)), Path.Combine(seed, "a.sql"), "a", "first");
@@ -177,31 +177,17 @@ public class GitProviderTests : IDisposable
         Save(first, Path.Combine(one, "a.sql"), "pushed", "second");
         first.Push();
         second.Pull();
-
         Assert.Equal("pushed", File.ReadAllText(Path.Combine(two, "a.sql")));
-    }
 
-    [Fact]
-    public void PullConflictAndPushFailureAreShown()
-    {
-        string seed = NewRepo(), bare = NewFolder(), one = NewFolder(), two = NewFolder();
-        Save(Open(Setting(seed)), Path.Combine(seed, "a.sql"), "a", "first");
-        Repository.Clone(seed, bare, new CloneOptions { IsBare = true });
-        Repository.Clone(bare, one);
-        Repository.Clone(bare, two);
-        var first = Open(Setting(one));
-        var second = Open(Setting(two));
-        Save(first, Path.Combine(one, "a.sql"), "pushed", "second");
+        Save(first, Path.Combine(one, "a.sql"), "again", "third");
         first.Push();
-        var captions = new List<string>();
-
         File.WriteAllText(Path.Combine(two, "a.sql"), "local");
+        var captions = new List<string>();
         Answer(f => { captions.Add(f.Text); f.Close(); });
         second.Pull();
         Save(second, Path.Combine(two, "b.sql"), "b", "behind");
         Answer(f => { captions.Add(f.Text); f.Close(); });
         second.Push();
-
         Assert.Equal(new[] { "Pull - Conflict", "Push - Conflict" }, captions);
     }
 
