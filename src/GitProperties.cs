@@ -49,9 +49,8 @@ namespace Quest.VersionControl.GIT
 
         public override int GetHashCode()
         {
-            // The hash is by reference while Equals is by value, so two equal instances can hash
-            // differently in dictionaries and sets.
-            return base.GetHashCode();
+            // By value on both fields, as Equals is.
+            return (fullName + "\n" + emailAddress).GetHashCode();
         }
     }
 }

@@ -82,11 +82,10 @@ namespace Quest.VersionControl.GIT
 
             foreach (string file in files)
             {
-                // A file that already exists is reported with a failure message, but its Success
-                // flag is still true.
+                // A file that already exists is reported as a failure.
                 if (File.Exists(file))
                 {
-                    revisions.Add(Info(folder, file, true,
+                    revisions.Add(Info(folder, file, false,
                                        Util.GetString(typeof (GitProvider), "Failed to add {0}", file)));
                 }
 
@@ -170,7 +169,7 @@ namespace Quest.VersionControl.GIT
 
             using (var repo = new Repository(repoPath))
             {
-                repo.RetrieveStatus();
+                var status = repo.RetrieveStatus();
 
                 var tip = repo.Head.Tip;
 
@@ -178,7 +177,7 @@ namespace Quest.VersionControl.GIT
                 {
                     // Diffs an empty tree against the tip, so every file in the tip comes back as
                     // an entry. Each entry is tagged with the tip commit's message and author
-                    // rather than its own history.
+                    // rather than its own history, and with its state in the working folder.
                     var patch = repo.Diff.Compare<Patch>(null, tip.Tree);
 
                     if (patch != null)
@@ -192,7 +191,10 @@ namespace Quest.VersionControl.GIT
                             info.Message = tip.Message;
                             info.Locker = tip.Author.Name;
                             info.TimeStamp = tip.Author.When.LocalDateTime;
-                            info.Status = StatusType.ItemIsLocal;
+                            var state = status[entry.Path].State;
+                            info.Status = state == FileStatus.Unaltered || state == FileStatus.Nonexistent ? StatusType.ItemIsLocal
+                                : state.HasFlag(FileStatus.DeletedFromWorkdir) || state.HasFlag(FileStatus.DeletedFromIndex) ? StatusType.ItemIsDeleted
+                                : StatusType.ItemIsModified;
 
                             items.Add(info);
                         }
@@ -235,11 +237,9 @@ namespace Quest.VersionControl.GIT
 
                     catch (Exception e)
                     {
-                        // Fallback when QueryBy throws. The revisions already gathered are
-                        // cleared, including those for earlier files in the list, and the whole
-                        // history is walked, keeping only commits whose own diff touches this
-                        // path.
-                        revisions.Clear();
+                        // Fallback when QueryBy throws, as it does on a history with merges. The
+                        // whole history is walked, keeping only commits whose own diff touches
+                        // this path.
                         foreach (var commit in repo.Commits)
                         {
 
@@ -294,9 +294,8 @@ namespace Quest.VersionControl.GIT
                     if (commit != null)
                     {
                         // Path lookup in the commit is relative to the repository root. A path
-                        // missing from the commit makes the indexer return null, which throws
-                        // here.
-                        var blob = commit[MakeRelative(filename)].Target as Blob;
+                        // missing from the commit gives no blob.
+                        var blob = commit[MakeRelative(filename)]?.Target as Blob;
                         if (blob != null)
                         {
                             // The blob is written as decoded text, not raw bytes.
@@ -314,16 +313,16 @@ namespace Quest.VersionControl.GIT
                 }
             }
 
-            if (!success)
+            if (revision.Revision == null)
             {
-                // When there is no revision, no matching commit or no blob, the working copy is
-                // copied instead. File.Copy does not overwrite, so it throws if outFilename
-                // already exists.
-                File.Copy(filename, outFilename);
+                // When there is no revision, the working copy is copied instead, over an
+                // existing outFilename as the revision is.
+                File.Copy(filename, outFilename, true);
+                success = true;
             }
 
-            // Success is true even when the fallback copy was used.
-            return new RevisionInfo { Name = filename, Revision = revision.Revision, Success = true };
+            // Success is false when the revision or the file in it was not found.
+            return new RevisionInfo { Name = filename, Revision = revision.Revision, Success = success };
         }
 
         public IList<IRevisionInfo> GetRevisionItems(string pathDir, string revision)
@@ -512,11 +511,11 @@ namespace Quest.VersionControl.GIT
             var oldTree = commit.Tree;
             var newTree =
                 commit.Parents.Count() > 0
-                    ? commit.Parents.Single().Tree
+                    ? commit.Parents.First().Tree
                     : null;
 
             // Argument order is (old, new): the parent tree first, the commit tree second, so
-            // ChangeKind reads relative to the parent.
+            // ChangeKind reads relative to the parent, the first one of a merge.
             return repo.Diff.Compare<Patch>(newTree, oldTree);
         }
 

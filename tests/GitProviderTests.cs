@@ -137,6 +137,9 @@ public class GitProviderTests : IDisposable
         using (var repo = new Repository(root))
             Assert.Equal(repo.Head.Tip["sub/a.sql"].Target.Sha, item.Revision);
         Assert.Equal("first", item.Message.Trim());
+        Assert.Equal(StatusType.ItemIsLocal, item.Status);
+        File.WriteAllText(file, "changed");
+        Assert.Equal(StatusType.ItemIsModified, provider.GetFolderStatus(root, true).Single().Status);
     }
 
     [Fact]
@@ -156,11 +159,22 @@ public class GitProviderTests : IDisposable
         string older = Path.Combine(root, "older.sql"), working = Path.Combine(root, "working.sql");
         provider.GetRevision(root, file, older, history[1]);
         Assert.Equal("one", File.ReadAllText(older));
+        File.WriteAllText(working, "");
         provider.GetRevision(root, file, working, new RevisionInfo());
         Assert.Equal("two", File.ReadAllText(working));
+        Assert.False(provider.GetRevision(root, other, Path.Combine(root, "none.sql"), history[1]).Success);
+        Assert.False(File.Exists(Path.Combine(root, "none.sql")));
         var item = provider.GetRevisionItems(root, history[1].Revision).Single();
         Assert.Equal("a.sql", item.Name);
         Assert.Equal(StatusType.ItemIsAdded, item.Status);
+
+        // A merge commit, made as a merge that stopped before its commit is.
+        File.WriteAllText(Path.Combine(root, ".git", "MERGE_HEAD"), history[1].Revision + "\n");
+        Save(provider, other, "merged", "merge");
+        Assert.Equal(new[] { "first", "merge", "other", "second" },
+                     provider.GetHistory(root, new List<string> { file, other }, 10).Select(h => h.Message.Trim()).OrderBy(m => m));
+        using (var repo = new Repository(root))
+            Assert.Equal(StatusType.ItemIsModified, provider.GetRevisionItems(root, repo.Head.Tip.Sha).Single().Status);
     }
 
     [Fact]
