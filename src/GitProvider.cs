@@ -508,15 +508,15 @@ namespace Quest.VersionControl.GIT
 
         private Patch GetPatch(Repository repo, Commit commit)
         {
-            var oldTree = commit.Tree;
-            var newTree =
+            var newTree = commit.Tree;
+            var oldTree =
                 commit.Parents.Count() > 0
                     ? commit.Parents.First().Tree
                     : null;
 
             // Argument order is (old, new): the parent tree first, the commit tree second, so
             // ChangeKind reads relative to the parent, the first one of a merge.
-            return repo.Diff.Compare<Patch>(newTree, oldTree);
+            return repo.Diff.Compare<Patch>(oldTree, newTree);
         }
 
         private static StatusType GetStatusType(ChangeKind status)
