@@ -299,10 +299,10 @@ namespace Quest.VersionControl.GIT
                         if (blob != null)
                         {
                             // The blob is written as decoded text, not raw bytes.
-                            string bytes = blob.GetContentText();
+                            string text = blob.GetContentText();
                             using (var sw = File.CreateText(outFilename))
                             {
-                                sw.Write(bytes);
+                                sw.Write(text);
                                 sw.Flush();
                                 sw.Close();
 
