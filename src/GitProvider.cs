@@ -235,7 +235,7 @@ namespace Quest.VersionControl.GIT
                         }
                     }
 
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         // Fallback when QueryBy throws, as it does on a history with merges. The
                         // whole history is walked, keeping only commits whose own diff touches
