@@ -313,7 +313,7 @@ namespace Quest.VersionControl.GIT
                 }
             }
 
-            if (revision.Revision == null)
+            else
             {
                 // When there is no revision, the working copy is copied instead, over an
                 // existing outFilename as the revision is.
